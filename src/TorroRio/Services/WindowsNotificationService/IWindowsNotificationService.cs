@@ -1,0 +1,12 @@
+using Microsoft.Windows.AppNotifications;
+using System.Threading.Tasks;
+
+namespace TorroRio.Services.WindowsNotification
+{
+    public interface IWindowsNotificationService
+    {
+        void Info(string title, string message, string tag = null, string group = null);
+        Task ClearNotifications();
+        void ProcessActivation(AppNotificationActivatedEventArgs e);
+    }
+}

@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace TorroRio.Views.MainWindow;
+
+public partial class MainWindow_View : Window
+{
+    public MainWindow_View(MainWindow_ViewModel vm)
+    {
+        InitializeComponent();
+        DataContext = vm;
+        Loaded += async (_, _) => await vm.InitializeAsync();
+    }
+}
