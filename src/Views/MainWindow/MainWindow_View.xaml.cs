@@ -9,5 +9,6 @@ public partial class MainWindow_View : Window
         InitializeComponent();
         DataContext = vm;
         Loaded += async (_, _) => await vm.InitializeAsync();
+        vm.Logs.CollectionChanged += (_, _) => { if (vm.AutoScroll && vm.Logs.Count > 0) LogsList.ScrollIntoView(vm.Logs[^1]); };
     }
 }

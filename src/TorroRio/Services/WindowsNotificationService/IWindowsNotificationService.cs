@@ -5,7 +5,7 @@ namespace TorroRio.Services.WindowsNotification
 {
     public interface IWindowsNotificationService
     {
-        void Info(string title, string message, string tag = null, string group = null);
+        void Info(string title, string message, string launch = null, string dedupKey = null);
         Task ClearNotifications();
         void ProcessActivation(AppNotificationActivatedEventArgs e);
     }

@@ -274,13 +274,15 @@ namespace TorroRio.Views.MainWindow
         [RelayCommand]
         public void AbrirConfiguracoes()
         {
-            _windowService.ShowDialog<Configuracoes_View>();          
+            if (_windowService.ShowDialog<Configuracoes_View>() == true)
+                _ = InitializeAsync();          
         }
 
         [RelayCommand]
         public void AbrirConfigWppConnect()
         {
-            _windowService.ShowDialog<ConfiguracoesWppConnect_View>();           
+            if (_windowService.ShowDialog<ConfiguracoesWppConnect_View>() == true)
+                _ = InitializeAsync();           
         }
 
         #endregion
@@ -612,6 +614,11 @@ namespace TorroRio.Views.MainWindow
         #region Atualizar a cada evento de log
         public void AppendLog(WebhookLogEntry entry)
         {
+            if (!Application.Current.Dispatcher.CheckAccess())
+            {
+                Application.Current.Dispatcher.Invoke(() => AppendLog(entry));
+                return;
+            }
 
             if (Logs.Count > 500)
             {
