@@ -1144,6 +1144,11 @@ namespace TorroRio.Views.MainWindow
                 _envioCts?.Dispose();
                 _envioCts = null;
                 _envioTask = null;
+
+                // O canal fechado não é reutilizado: o que ficou na fila passa para um novo, enviado no próximo Start
+                var novoCanal = CreateChannel();
+                while (_filaEnvio.Reader.TryRead(out var pendente)) novoCanal.Writer.TryWrite(pendente);
+                _filaEnvio = novoCanal;
             }
         }
         private async Task<bool> EnviarMensagemViaApi(MensagemDto msg)
