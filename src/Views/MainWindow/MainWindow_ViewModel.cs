@@ -140,7 +140,7 @@ namespace TorroRio.Views.MainWindow
             // COMANDOS
             StartCommand = new AsyncRelayCommand(StartAsync, () => !IsRunning && ConfigLoaded);
             StopCommand = new AsyncRelayCommand(StopAsync, () => IsRunning);
-            ExcluirCacheCommand = new RelayCommand(ExcluirCacheAsync, () => !IsRunning && ConfigLoaded);
+            ExcluirCacheCommand = new RelayCommand(ExcluirCache, () => !IsRunning && ConfigLoaded);
             LimparLogsCommand = new RelayCommand(() => Logs.Clear());
 
             BuildMenu();
@@ -476,8 +476,7 @@ namespace TorroRio.Views.MainWindow
                     }
                     else
                     {
-                        var res = await _apiWppConnect.Auth.CheckConnectionAsync();
-                        bool ok = res;
+                        bool ok = await _apiWppConnect.Auth.CheckConnectionAsync();
                         await Application.Current.Dispatcher.InvokeAsync(() =>
                             WhatsAppConnected = ok
                         );
@@ -524,7 +523,7 @@ namespace TorroRio.Views.MainWindow
         }
         #endregion
 
-        private void ExcluirCacheAsync()
+        private void ExcluirCache()
         {
             if (_configWppConnect == null) return;
             // ===== sua pasta original (customUserDataDir no projeto C#) =====
@@ -1157,7 +1156,7 @@ namespace TorroRio.Views.MainWindow
             {               
                 var result = await _apiWppConnect.Messages.SendMessageAsync(msg);
 
-                if(result.status != 0) //SUCCESS
+                if(result.status != SendMessageStatus.OK)
                 {
                     throw new Exception(result.error);
                 }
@@ -1175,7 +1174,7 @@ namespace TorroRio.Views.MainWindow
         }
         #endregion
         #region QR CODE COUNTDOWN 
-        private void StartQrCountdown(int seconds = 50)
+        private void StartQrCountdown(int seconds = QrTimeoutSeconds)
         {
             // Zera o anterior se já estiver rodando
             StopQrCountdown();
